@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Data.Abstractions;
-using Data.DataAccesses;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Get.Front.SamplePlugin.Abstractions;
 using Resto.Front.Api;

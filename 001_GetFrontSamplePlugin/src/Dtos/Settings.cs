@@ -48,7 +48,7 @@ namespace Get.Front.SamplePlugin.Dtos
         [JsonProperty("checkLicenseUrl")]
         public string CheckLicenseUrl { get; set; }
         /// <summary>
-        /// Must match a member name of Data.Enums.UpdaterType, such as "Stub", "Repository" or
+        /// Must match a member name of Data.Enums.UpdaterType, such as "None", "AutoRepo" or
         /// "Server".
         /// </summary>
         [JsonProperty("updaterType")]

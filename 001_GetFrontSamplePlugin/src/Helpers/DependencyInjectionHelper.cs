@@ -34,10 +34,10 @@ namespace Get.Front.SamplePlugin.Helpers
             // IUpdateService unregistered, and resolving it returns null.
             switch (SettingsHelper.UpdaterType)
             {
-                case Data.Enums.UpdaterType.Stub:
+                case Data.Enums.UpdaterType.None:
                     services.AddSingleton<IUpdateService, StubUpdateService>();
                     break;
-                case Data.Enums.UpdaterType.Repository:
+                case Data.Enums.UpdaterType.AutoRepo:
                     services.AddSingleton<IUpdateService, RepositoryAutoUpdateService>();
                     break;
                 case Data.Enums.UpdaterType.Server:

@@ -55,7 +55,7 @@ namespace Get.Front.SamplePlugin.Helpers
         public static DateTime? UpdateInTime { get; private set; }
         public static List<Guid> UsersAssotiations { get; set; }
         public static Dictionary<string, object> AdditionalInfo { get; private set; }
-        public static UpdaterType UpdaterType { get; private set; } = UpdaterType.Repository;
+        public static UpdaterType UpdaterType { get; private set; } = UpdaterType.AutoRepo;
 
         public static void CheckAndOverrideSettings()
         {

@@ -128,6 +128,12 @@ namespace Get.Front.SamplePlugin.Services
                 _logger.Error(ex);
             }
         }
+        public void UpdateConfig(string newConfig)
+        {
+            if (Instances == null) return;
+            foreach (var instance in Instances)
+                instance.UpdateConfig(newConfig);
+        }
         public void Dispose()
         {
             _subscriptions?.ForEach(s => s?.Dispose());

@@ -30,6 +30,8 @@ namespace Data.Converters
                         T value = serializer.Deserialize<T>(reader);
                         result[version] = value;
                     }
+                    else
+                        reader.Skip();
                 }
             }
 

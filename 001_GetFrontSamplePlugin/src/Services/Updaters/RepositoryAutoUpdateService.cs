@@ -134,7 +134,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
 
                 default:
                     _logger.Warn($"Code is '{code}'");
-                    return LicenseType.One;
+                    return LicenseType.All;
             }
         }
 
@@ -165,8 +165,8 @@ namespace Get.Front.SamplePlugin.Services.Updaters
 
                     switch (licenseType)
                     {
-                        case LicenseType.One:
-                        case LicenseType.More:
+                        case LicenseType.All:
+                        case LicenseType.OnlyAutoRepo:
                             var request = new ConsoleAppDataCheckUpdateRequest()
                             {
                                 Culture = IikoHelper.Culture,
@@ -200,8 +200,8 @@ namespace Get.Front.SamplePlugin.Services.Updaters
 
                             break;
 
-                        case LicenseType.Free:
-                        case LicenseType.Demo:
+                        case LicenseType.None:
+                        case LicenseType.OnlyServer:
                             _logger.Warn($"Updates unsupported, license type is '{licenseType}'");
                             break;
                     }
@@ -285,7 +285,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                     RestartAfterUpdate = restartAfterUpdate
                 };
 
-                var result = _consoleHandler.LaunchConsoleAppUpdater<ConsoleAppDataSuccesResponse>(ConsoleAppMethod.UpdateLicenseasInstaller, request);
+                var result = _consoleHandler.LaunchConsoleAppUpdater<ConsoleAppDataSuccesResponse>(ConsoleAppMethod.UpdateMainPlugin, request);
                 SettingsHelper.IsNeedUpdateMainPlugin = false;
 
                 _logger.Info($"StartUpdateMainPlugin result '{result.Success}'");
