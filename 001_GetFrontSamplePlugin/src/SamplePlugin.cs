@@ -29,7 +29,6 @@ namespace Get.Front.SamplePlugin
         public static Version InstancePluginVersion;
         public SamplePlugin()
         {
-            Debugger.Launch();
             try
             {
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
@@ -42,10 +41,10 @@ namespace Get.Front.SamplePlugin
                     PluginContext.Operations.AddButtonToPluginsMenu($"{SettingsHelper.MainPluginName}: {Resource.CheckUpdates}", CheckUpdates),
                     PluginContext.Operations.AddButtonToPluginsMenu($"{SettingsHelper.MainPluginName}: {Resource.UpdateSettings}", UpdateSettings),
                 };
-                // The container has to exist before the settings, logger and updater lookups
-                // below. Settings are checked before IikoHelper and the services read them.
-                DependencyInjectionHelper.Initialize();
+                // Settings are checked before the container picks the updater from them, and
+                // before IikoHelper and the services read them.
                 SettingsHelper.CheckAndOverrideSettings();
+                DependencyInjectionHelper.Initialize();
                 // Blocks the plugin constructor until the properties are set, because the updater
                 // initialisation after it runs in the same synchronous sequence.
                 IikoHelper.SetProps().Wait();
@@ -89,7 +88,7 @@ namespace Get.Front.SamplePlugin
             try
             {
                 SettingsHelper.CheckAndOverrideSettings();
-                tuple.Item1.ShowOkPopup(Resource.Restart, Resource.Success);
+                tuple.Item1.ShowOkPopup(Resource.UpdateSettings, Resource.Success);
             }
             catch (Exception e)
             {

@@ -159,18 +159,23 @@ namespace Get.Front.SamplePlugin.Helpers
                 using (var sr = new StreamReader(sourceFile, Encoding.UTF8))
                 {
                     string line = null;
-                    string nextLine = null;
                     sourceFile.Seek(0, SeekOrigin.End);
                     long position = sourceFile.Length;
 
                     while (position > 0)
                     {
-                        // The reader and the byte seeking share one stream, so a ReadLine happens
-                        // at whatever position the backward scan left.
                         sourceFile.Seek(--position, SeekOrigin.Begin);
                         char c = (char)sourceFile.ReadByte();
-                        if (c == '\n')
+                        if (c == '\n' || position == 0)
                         {
+                            // The reader and the byte seeking share one stream, so the reader drops
+                            // its buffer and reads the line that starts after the newline, or the
+                            // first line.
+                            if (c != '\n')
+                                sourceFile.Seek(0, SeekOrigin.Begin);
+                            sr.DiscardBufferedData();
+                            line = sr.ReadLine();
+
                             Regex regexHwId = new Regex(@"[$]\d+[.]\d+[$](\w{40})");
                             // Only the first match found is kept; later and older matches do not
                             // overwrite it.
@@ -186,14 +191,6 @@ namespace Get.Front.SamplePlugin.Helpers
                             {
                                 break;
                             }
-
-                            line = nextLine;
-                            nextLine = sr.ReadLine();
-                        }
-                        else if(position == 0)
-                        {
-                            line = nextLine;
-                            nextLine = sr.ReadLine();
                         }
                     }
 

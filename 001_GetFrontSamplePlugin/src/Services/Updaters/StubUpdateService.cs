@@ -13,12 +13,9 @@ namespace Get.Front.SamplePlugin.Services.Updaters
     {
         private static IPluginLogger _logger;
 
-        private readonly IPluginInstanceHandler _pluginInstanceHandler;
-
-        public StubUpdateService(IPluginLogger logger, IPluginInstanceHandler pluginInstanceHandler)
+        public StubUpdateService(IPluginLogger logger)
         {
             _logger = logger;
-            _pluginInstanceHandler = pluginInstanceHandler;
         }
 
         public async Task<bool> TryInit()
@@ -58,7 +55,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                 .AddRestourantInfo(IikoHelper.RestaurantId, IikoHelper.RestaurantName, IikoHelper.DepartmentCode, IikoHelper.LegalName, IikoHelper.Currency, IikoHelper.IikoServerUrl)
                 .AddGroupInfo(IikoHelper.GroupId, IikoHelper.GroupName, IikoHelper.GroupServiceMode)
                 .AddTerminalInfo(IikoHelper.TerminalId, IikoHelper.TerminalName, IikoHelper.IsMainTerminal, IikoHelper.CultureName)
-                .AddPluginInfo(SettingsHelper.MainPluginName, 36031418, IikoHelper.CurrentSdkVersion, SettingsHelper.MainPluginVersion.ToString(), null, _pluginInstanceHandler?.InstanceVersion?.ToString())
+                .AddPluginInfo(SettingsHelper.MainPluginName, 36031418, IikoHelper.CurrentSdkVersion, SettingsHelper.MainPluginVersion.ToString(), null, SamplePlugin.InstancePluginVersion?.ToString())
                 .AddAdditionalInfo(SettingsHelper.AdditionalInfo)
                 .AddUsersAssotiations(SettingsHelper.UsersAssotiations);
 
