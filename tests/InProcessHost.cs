@@ -20,11 +20,12 @@ namespace Tests
         public static readonly int Port = FrontRun.FreePort();
         public static readonly string Url = $"http://127.0.0.1:{Port}";
         public static readonly StubServers Servers = new StubServers(Port, Repository);
+        private static readonly Front Front;
 
         static InProcessHost()
         {
             var info = JsonConvert.DeserializeObject<FrontInfo>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.json")));
-            var front = new Front(info, Folder, Path.GetFileName(Path.GetDirectoryName(typeof(SettingsHelper).Assembly.Location)));
+            var front = Front = new Front(info, Folder, Path.GetFileName(Path.GetDirectoryName(typeof(SettingsHelper).Assembly.Location)));
             File.WriteAllText(Path.Combine(front.CashServerPath, "Logs", "cash-server.log"),
                 "01 INFO start ParentProcessId=1111\n" +
                 $"02 INFO hardware id $9.0${new string('a', 40)}\n" +
@@ -37,6 +38,8 @@ namespace Tests
             ApplySettings(new { localPath = Directory.CreateDirectory(Path.Combine(Folder, "local")).FullName });
             DependencyInjectionHelper.Initialize();
         }
+
+        public static string Log => File.ReadAllText(Front.PluginLogPath);
 
         /// <summary>
         /// Writes settings.json where the plug-in looks for it (with the stand-in servers' URLs

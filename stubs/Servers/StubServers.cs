@@ -39,19 +39,24 @@ namespace Servers
 
         private void Listen()
         {
-            while (_listener.IsListening)
+            while (true)
             {
+                HttpListenerContext context;
                 try
                 {
-                    Answer(_listener.GetContext());
-                }
-                catch (Exception e) when (_listener.IsListening)
-                {
-                    Console.WriteLine(e.Message);
+                    context = _listener.GetContext();
                 }
                 catch (Exception)
                 {
                     return;
+                }
+                try
+                {
+                    Answer(context);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
                 }
             }
         }
