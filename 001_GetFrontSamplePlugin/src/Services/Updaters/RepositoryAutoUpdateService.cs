@@ -127,7 +127,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                     PluginContext.Operations.AddErrorMessage(Resource.UnlicensedError, SettingsHelper.MainPluginName);
                     PluginContext.Shutdown("Unlicensed");
 
-                    return (LicenseType)~0;
+                    return LicenseType.Forbidden;
 
                 case HttpStatusCode.Accepted:
                     return response.Data.Type;
@@ -157,7 +157,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                     var conditionsChecekd = await TryCheckConditions(externalServiceClient);
                     var licenseType = await TryCheckLicense(externalServiceClient);
 
-                    if (!conditionsChecekd || licenseType.Equals((LicenseType)~0))
+                    if (!conditionsChecekd || licenseType.Equals(LicenseType.Forbidden))
                     {
                         _logger.Info($"Cannot CheckAndUpdate - cannot get rules or unlicensed");
                         return;
