@@ -66,29 +66,27 @@ namespace Servers
             var request = context.Request;
             var response = context.Response;
             var path = request.Url.AbsolutePath;
-            string text = null;
-            byte[] body = null;
+            byte[] body;
             if (path == "/license")
             {
                 response.StatusCode = (int)HttpStatusCode.Forbidden;
-                text = "{\"success\":false}";
+                body = Encoding.UTF8.GetBytes("{\"success\":false}");
             }
             else if (path == "/partners")
             {
                 var found = _dealers.TryGetValue(request.QueryString["crmId"] ?? "", out var dealer);
                 response.StatusCode = found ? 200 : 404;
                 response.ContentType = "text/html; charset=utf-8";
-                text = found ? $"<html><body><h1>{dealer}</h1></body></html>" : "Dealer not found";
+                body = Encoding.UTF8.GetBytes(found ? $"<html><body><h1>{dealer}</h1></body></html>" : "Dealer not found");
             }
             else
             {
                 var file = Path.Combine(_folder, Uri.UnescapeDataString(path.TrimStart('/')));
-                response.StatusCode = File.Exists(file) ? 200 : 404;
-                body = File.Exists(file) ? File.ReadAllBytes(file) : null;
-                text = body == null ? "Not found" : null;
+                var found = File.Exists(file);
+                response.StatusCode = found ? 200 : 404;
+                body = found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("Not found");
             }
             Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery} -> {response.StatusCode}");
-            body = body ?? Encoding.UTF8.GetBytes(text);
             response.ContentLength64 = body.Length;
             response.OutputStream.Write(body, 0, body.Length);
             response.Close();
