@@ -29,11 +29,11 @@ namespace Tests
             File.WriteAllText(Path.Combine(front.CashServerPath, "Logs", "cash-server.log"),
                 "01 INFO start ParentProcessId=1111\n" +
                 $"02 INFO hardware id $9.0${new string('a', 40)}\n" +
-                "03 INFO start ParentProcessId=4242\n" +
+                "03 INFO start ParentProcessId=424242\n" +
                 $"04 INFO hardware id $9.1${new string('b', 40)}\n" +
                 "05 INFO other line\n");
             File.WriteAllText(front.PluginLogPath, "01 INFO Initialized as V8 plugin\n02 INFO Initialized as V9 plugin\n");
-            new XDocument(new XElement("config", new XElement("serverUrl", "HTTP://Srv.Example:8080/RESTO"))).Save(Path.Combine(front.CashServerPath, "config.xml"));
+            new XDocument(new XElement("config", new XElement("serverUrl", "HTTP://Resto-Srv.Example:8080/RESTO"))).Save(Path.Combine(front.CashServerPath, "config.xml"));
             front.Attach();
             ApplySettings(new { localPath = Directory.CreateDirectory(Path.Combine(Folder, "local")).FullName });
             DependencyInjectionHelper.Initialize();

@@ -23,9 +23,9 @@ namespace Tests
             await IikoHelper.SetProps();
 
             Assert.Equal($"$9.1${new string('b', 40)}", IikoHelper.Hwid);
-            Assert.Equal(4242, IikoHelper.FrontProcessId);
+            Assert.Equal(424242, IikoHelper.FrontProcessId);
             Assert.Equal("v9", IikoHelper.CurrentSdkVersion);
-            Assert.Equal("http://srv.example:8080/", IikoHelper.IikoServerUrl);
+            Assert.Equal("http://resto-srv.example:8080/", IikoHelper.IikoServerUrl);
             Assert.Equal(1001, IikoHelper.CrmId);
         }
 

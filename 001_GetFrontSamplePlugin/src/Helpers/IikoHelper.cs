@@ -182,9 +182,8 @@ namespace Get.Front.SamplePlugin.Helpers
                             Match matchHwId = !string.IsNullOrEmpty(line) && !string.IsNullOrWhiteSpace(line) ? regexHwId.Match(line) : null;
                             _hwid = matchHwId != null && matchHwId.Success && string.IsNullOrEmpty(_hwid) ? matchHwId.Value : _hwid;
 
-                            Regex regexProcessId = new Regex(@"ParentProcessId=\d{1,5}");
+                            Regex regexProcessId = new Regex(@"ParentProcessId=\d+");
                             Match matchProcessId = !string.IsNullOrEmpty(line) && !string.IsNullOrWhiteSpace(line) ? regexProcessId.Match(line) : null;
-                            // At most five digits are taken, so ids above 99999 are cut short.
                             _frontProcessId = matchProcessId != null && matchProcessId.Success && _frontProcessId == 0 ? int.Parse(matchProcessId.Value.Replace("ParentProcessId=", string.Empty)) : _frontProcessId;
 
                             if (!string.IsNullOrEmpty(_hwid) && _frontProcessId > 0)
@@ -319,9 +318,8 @@ namespace Get.Front.SamplePlugin.Helpers
                     return;
                 }
 
-                // Lowercases the URL and removes every occurrence of "resto", not just a trailing
-                // path segment.
-                _iikoServerUrl = serverUrlElement.Value.ToLower().Replace("resto", string.Empty);
+                // Lowercases the URL and removes its trailing "resto" path segment.
+                _iikoServerUrl = Regex.Replace(serverUrlElement.Value.ToLower(), "(?<=/)resto/?$", string.Empty);
             }
             catch (Exception ex)
             {
