@@ -59,6 +59,7 @@ namespace Tests
             Assert.True(data.Success);
             Assert.True(data.IsNeedUpdateInstance);
             Assert.False(data.IsNeedUpdateMainPlugin);
+            Assert.Null(JsonConvert.DeserializeObject<ConsoleAppMessageInfo>(JsonConvert.SerializeObject(new ConsoleAppMessageInfo(ConsoleAppMessageType.Response, ConsoleAppMethod.CheckUpdates))).Data);
         }
 
         [Fact]

@@ -13,6 +13,9 @@ public class ConsoleAppMessageDataConverter : JsonConverter<IConsoleAppMessageDa
         bool hasExistingValue,
         JsonSerializer serializer)
     {
+        if (reader.TokenType == JsonToken.Null)
+            return null;
+
         var jsonObject = JObject.Load(reader);
         var typeName = jsonObject["type"]?.ToString();
 
