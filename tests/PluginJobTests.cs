@@ -21,7 +21,7 @@ namespace Tests
                 Assert.Contains("4. SamplePlugin: Выполнить", output);
                 var log = run.Log;
                 Assert.Contains("SampleInstance 1.0.0.0 initialized", log);
-                Assert.Matches(@"HwId: ""\$9\.1\$\w{40}""", log);
+                Assert.Matches(@"HwId: ""\w{40}""", log);
                 Assert.Contains("iikoFront process id: ", log);
                 Assert.DoesNotContain("Not Found", log);
                 Assert.Contains("\"dealerName\":\"ООО «Дилер Восток»\"", log);

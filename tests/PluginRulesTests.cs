@@ -22,7 +22,7 @@ namespace Tests
             InProcessHost.ApplySettings(new { });
             await IikoHelper.SetProps();
 
-            Assert.Equal($"$9.1${new string('b', 40)}", IikoHelper.Hwid);
+            Assert.Equal(new string('b', 40), IikoHelper.Hwid);
             Assert.Equal(424242, IikoHelper.FrontProcessId);
             Assert.Equal("v9", IikoHelper.CurrentSdkVersion);
             Assert.Equal("http://resto-srv.example:8080/", IikoHelper.IikoServerUrl);

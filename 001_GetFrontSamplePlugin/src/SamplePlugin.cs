@@ -159,6 +159,8 @@ namespace Get.Front.SamplePlugin
             if (SettingsHelper.IsNeedUpdateMainPlugin)
                 _updater.StartUpdateMainPlugin(false);
             _subscriptions?.ForEach(x => x?.Dispose());
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
         }
     }
 }

@@ -180,7 +180,7 @@ namespace Get.Front.SamplePlugin.Helpers
                             // Only the first match found is kept; later and older matches do not
                             // overwrite it.
                             Match matchHwId = !string.IsNullOrEmpty(line) && !string.IsNullOrWhiteSpace(line) ? regexHwId.Match(line) : null;
-                            _hwid = matchHwId != null && matchHwId.Success && string.IsNullOrEmpty(_hwid) ? matchHwId.Value : _hwid;
+                            _hwid = matchHwId != null && matchHwId.Success && string.IsNullOrEmpty(_hwid) ? matchHwId.Groups[1].Value : _hwid;
 
                             Regex regexProcessId = new Regex(@"ParentProcessId=\d+");
                             Match matchProcessId = !string.IsNullOrEmpty(line) && !string.IsNullOrWhiteSpace(line) ? regexProcessId.Match(line) : null;

@@ -24,6 +24,7 @@ namespace Get.Front.SamplePlugin.Services
         private readonly IUpdateService _updateService;
         AggregateCatalog _catalog;
         CompositionContainer _container;
+        ResolveEventHandler _assemblyResolve;
         public MefPluginInstanceHandler(IPluginLogger logger, IUpdateService updateService)
         {
             _subscriptions = new();
@@ -95,8 +96,8 @@ namespace Get.Front.SamplePlugin.Services
         private void LoadPlugin(KeyValuePair<string, Version> maxVersionAssembly)
         {
             // Resolves dependencies from the selected instance folder. The handler stays
-            // registered for the lifetime of the AppDomain and is added again on every load.
-            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+            // registered until Dispose removes it.
+            AppDomain.CurrentDomain.AssemblyResolve += _assemblyResolve = (sender, args) =>
             {
                 AssemblyName assemblyName = new AssemblyName(args.Name);
                 string assemblyPath = Path.Combine(InstancePath, assemblyName.Name + ".dll");
@@ -136,6 +137,7 @@ namespace Get.Front.SamplePlugin.Services
         }
         public void Dispose()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= _assemblyResolve;
             _subscriptions?.ForEach(s => s?.Dispose());
         }
     }

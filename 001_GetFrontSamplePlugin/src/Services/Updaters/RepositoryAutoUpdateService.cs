@@ -140,7 +140,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
 
         private void CafeSessionClosing((IReceiptPrinter, IViewManager) tuple)
         {
-            if (!SettingsHelper.UpdateWhenCafeSassionClosed)
+            if (!SettingsHelper.UpdateWhenCafeSassionClosed || _cafeSessionCloseUpdateTimer != null)
                 return;
 
             _subscriptions.Add(_cafeSessionCloseUpdateTimer = new Timer(UpdateTimerEvent, "CafeSessionClosed", TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30)));
@@ -286,6 +286,9 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                 };
 
                 var result = _consoleHandler.LaunchConsoleAppUpdater<ConsoleAppDataSuccesResponse>(ConsoleAppMethod.UpdateMainPlugin, request);
+                if (result == null)
+                    return;
+
                 SettingsHelper.IsNeedUpdateMainPlugin = false;
 
                 _logger.Info($"StartUpdateMainPlugin result '{result.Success}'");
