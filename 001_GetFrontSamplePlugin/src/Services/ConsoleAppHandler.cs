@@ -126,11 +126,8 @@ namespace Get.Front.SamplePlugin.Services
         /// </summary>
         private string GetDecodedString(string text)
         {
-            Encoding encoding = Encoding.GetEncoding(1251);
-            var bytes = encoding.GetBytes(text);
-            Encoding encoding2 = Encoding.GetEncoding("CP866");
-            var decoded = encoding2.GetString(bytes);
-            return decoded;
+            var bytes = Encoding.GetEncoding(1251).GetBytes(text);
+            return Encoding.GetEncoding("CP866").GetString(bytes);
         }
     }
 }
