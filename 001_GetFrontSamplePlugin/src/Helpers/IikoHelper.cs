@@ -233,12 +233,11 @@ namespace Get.Front.SamplePlugin.Helpers
                         // wrongly. The regex only matches ASCII text.
                         string chunk = Encoding.UTF8.GetString(buffer, 0, (int)count);
                         sb.Insert(0, chunk);
-                        var tempText = sb.ToString();
 
                         if (string.IsNullOrWhiteSpace(_currentSdkVersion))
                         {
                             var regexSdkVersion = new Regex(@"Initialized as (V\d?\w+) plugin");
-                            var sdkVersionCollection = regexSdkVersion.Matches(tempText);
+                            var sdkVersionCollection = regexSdkVersion.Matches(sb.ToString());
                             if (sdkVersionCollection.Count > 0)
                                 _currentSdkVersion = sdkVersionCollection[sdkVersionCollection.Count - 1].Groups[1].Value.ToLower();
                         }
