@@ -181,7 +181,7 @@ namespace Get.Front.SamplePlugin.Services.Updaters
                                 PluginName = SettingsHelper.MainPluginName,
                                 PluginPathUrl = SettingsHelper.PluginPathUrl,
                                 SupportedSdkVersions = IikoHelper.SupportedSdkVersion.ToList(),
-                                TerminalId = SettingsHelper.UseTerminalId ? SettingsHelper.TerminalId : (Guid?)null,
+                                TerminalId = SettingsHelper.UseTerminalId ? SettingsHelper.TerminalId : null,
                                 Tag = new List<string>(),
                                 UseTerminalId = SettingsHelper.UseTerminalId
                             };
