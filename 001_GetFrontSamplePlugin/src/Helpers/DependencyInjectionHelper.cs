@@ -54,7 +54,7 @@ namespace Get.Front.SamplePlugin.Helpers
         public static T GetService<T>()
         {
             if (_serviceProvider is null)
-                throw new InvalidOperationException($"DI container has not been initialized. Call DIContainer.{nameof(Initialize)} before using it.");
+                throw new InvalidOperationException($"DI container has not been initialized. Call {nameof(DependencyInjectionHelper)}.{nameof(Initialize)} before using it.");
             return _serviceProvider.GetService<T>();
         }
 
@@ -65,7 +65,7 @@ namespace Get.Front.SamplePlugin.Helpers
         public static T GetScopedService<T>()
         {
             if (_serviceProvider is null)
-                throw new InvalidOperationException($"DI container has not been initialized. Call DIContainer.{nameof(Initialize)} before using it.");
+                throw new InvalidOperationException($"DI container has not been initialized. Call {nameof(DependencyInjectionHelper)}.{nameof(Initialize)} before using it.");
 
             var serviceScoped = _serviceProvider.CreateScope();
             return serviceScoped.ServiceProvider.GetService<T>();
